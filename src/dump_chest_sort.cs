@@ -111,8 +111,7 @@ namespace MelteVia
 
         // A dump chest stays locked briefly after closing so its items can't be moved (taken)
         // while it's sorting.
-        private static readonly System.Collections.Generic.Dictionary<Container, float> s_locked =
-            new System.Collections.Generic.Dictionary<Container, float>();
+        private static readonly Dictionary<Container, float> s_locked = new Dictionary<Container, float>();
 
         private static bool IsLocked(Container c)
         {
